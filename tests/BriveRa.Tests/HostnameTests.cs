@@ -1,0 +1,43 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using Dorrorel_Core.Interfaces.Communications;
+using Dorrorel_Core.Interfaces.Global;
+using Xunit;
+
+namespace BriveRa.Tests
+{
+    public class HostnameTests
+    {
+        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
+
+        [Fact]
+        public async Task HostnameResolvesInTheBackground()
+        {
+            var driver = new PanasonicAwSeriesDriver(new DorrorelRemoteDeviceConfiguration.NetworkConfiguration { Hostname = "localhost" });
+
+            var deadline = DateTime.UtcNow + Timeout;
+            while (driver.IpAddress != "127.0.0.1" && DateTime.UtcNow < deadline)
+            {
+                await Task.Delay(20);
+            }
+
+            Assert.Equal("127.0.0.1", driver.IpAddress);
+        }
+
+        [Fact]
+        public async Task UnresolvableHostnameReportsNameLookupFailure()
+        {
+            var failed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var driver = new PanasonicAwSeriesDriver(new DorrorelRemoteDeviceConfiguration.NetworkConfiguration { Hostname = "no-such-camera.invalid" });
+            driver.StatusChanged += (_, args) =>
+            {
+                if (args.Status == StatusCodes.NameLookupFailure) failed.TrySetResult(true);
+            };
+
+            await failed.Task.WaitAsync(Timeout);
+
+            Assert.Equal("255.255.255.255", driver.IpAddress);
+        }
+    }
+}

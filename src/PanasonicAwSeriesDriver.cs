@@ -758,10 +758,10 @@ namespace BriveRa
                 ClassLogger.Verbose("[{Device}]: Parsing Preset: [{Preset}] ", this, resPreset);
 
                 // The regex allows up to two digits. The 99 bound repeats that limit, and values
-                // are stored in the camera's own numbering.
+                // are converted to the caller's numbering, as RecallPreset does.
                 if (ushort.TryParse(resPreset, out var preset) && preset <= 99)
                 {
-                    LastPreset = preset;
+                    LastPreset = (ushort)(preset + 1);
                 }
             }
             catch
@@ -944,7 +944,7 @@ namespace BriveRa
             {
                 ClassLogger.Debug("[{Device}]: Focus set to Auto", this);
 
-                await SendCommand(GetFullPtzCommand("%23D11"));
+                if (await SendCommand(GetFullPtzCommand("%23D11")) == "d11") IsAutoFocusOn = true;
 
                 UpdateCameraState();
             });
@@ -957,7 +957,7 @@ namespace BriveRa
             {
                 ClassLogger.Debug("[{Device}]: Focus set to Manual", this);
 
-                await SendCommand(GetFullPtzCommand("%23D10"));
+                if (await SendCommand(GetFullPtzCommand("%23D10")) == "d10") IsAutoFocusOn = false;
 
                 UpdateCameraState();
             });
@@ -1099,7 +1099,7 @@ namespace BriveRa
 
             Task.Run(async () =>
             {
-                var res = await SendCommand(GetFullCameraCommand("#O1"));
+                var res = await SendCommand(GetFullPtzCommand("%23O1"));
                 // The camera reports power as "p1" or "p0", the same form the status page uses.
                 // Any other reply leaves IsPoweredOn unchanged.
                 if (res == "p1")
@@ -1118,7 +1118,7 @@ namespace BriveRa
 
             Task.Run(async () =>
             {
-                var res = await SendCommand(GetFullCameraCommand("#O0"));
+                var res = await SendCommand(GetFullPtzCommand("%23O0"));
                 if (res == "p0")
                 {
                     IsPoweredOn = false;

@@ -21,6 +21,8 @@ namespace AwCamera
         private bool _isPoweredOn;
         private bool _isAutoFocusOn = true;
         private int _lastPreset;
+        // Focus value, 1365..4095.
+        private int _focus = 0x800;
         // OSL values: B6 tracking enabled, B7 angle, BB tracking status, BD auto start.
         private readonly Dictionary<string, string> _osl = new() { ["B6"] = "0", ["B7"] = "0", ["BB"] = "0", ["BD"] = "0" };
 
@@ -34,11 +36,6 @@ namespace AwCamera
         /// Commands received on the CGI paths, URL-decoded, in order.
         /// </summary>
         public ConcurrentQueue<string> Commands { get; } = new();
-
-        /// <summary>
-        /// Focus value, 1365..4095 (800 hex at start).
-        /// </summary>
-        public int Focus { get; set; } = 0x800;
 
         public void Start()
         {
@@ -99,7 +96,7 @@ namespace AwCamera
             }
             if (Regex.IsMatch(command, @"^#AXF[0-9A-F]{3}$"))
             {
-                Focus = int.Parse(command[4..], NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+                _focus = int.Parse(command[4..], NumberStyles.HexNumber, CultureInfo.InvariantCulture);
                 return "axf" + command[4..];
             }
             if (Regex.IsMatch(command, @"^#D1[01]$"))
@@ -124,7 +121,7 @@ namespace AwCamera
 
         private string CameraData()
         {
-            return $"p{(_isPoweredOn ? 1 : 0)}\nTITLE:{_title}\nd1{(_isAutoFocusOn ? 1 : 0)}\naxf{Focus:X3}\ns{_lastPreset:D2}\n" +
+            return $"p{(_isPoweredOn ? 1 : 0)}\nTITLE:{_title}\nd1{(_isAutoFocusOn ? 1 : 0)}\naxf{_focus:X3}\ns{_lastPreset:D2}\n" +
                    $"OSL:B6:{_osl["B6"]}\nOSL:B7:{_osl["B7"]}\nOSL:BB:{_osl["BB"]}\nOSL:BD:{_osl["BD"]}\n";
         }
     }

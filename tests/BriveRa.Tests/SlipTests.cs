@@ -1,4 +1,3 @@
-using System.Net.Http;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -32,8 +31,7 @@ namespace BriveRa.Tests
             session.Driver.RecallPreset(3);
             await session.NextState(s => s.LastPreset == 3);
             // Powering the camera on behind the driver's back makes the next poll report a change.
-            using var http = new HttpClient();
-            await http.GetStringAsync($"http://127.0.0.1:{session.Port}/cgi-bin/aw_ptz?cmd=%23O1&res=1");
+            await session.SendToCamera("#O1");
             var polled = await session.NextState(s => s.IsPoweredOn);
 
             Assert.Equal(3, polled.LastPreset);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using AwCamera;
@@ -38,6 +39,20 @@ namespace BriveRa.Tests
         public int Port { get; }
         public StandInCamera Camera { get; }
         public PanasonicAwSeriesDriver Driver { get; }
+
+        /// <summary>
+        /// Sends commands straight to the camera, behind the driver's back: # commands to aw_ptz,
+        /// the others to aw_cam.
+        /// </summary>
+        public async Task SendToCamera(params string[] commands)
+        {
+            using var http = new HttpClient();
+            foreach (var command in commands)
+            {
+                var token = command.StartsWith('#') ? "aw_ptz" : "aw_cam";
+                await http.GetStringAsync($"http://127.0.0.1:{Port}/cgi-bin/{token}?cmd={Uri.EscapeDataString(command)}&res=1");
+            }
+        }
 
         public static async Task Until(Func<bool> condition)
         {

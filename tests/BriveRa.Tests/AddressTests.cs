@@ -1,5 +1,4 @@
 using System;
-using System.Threading;
 using System.Threading.Tasks;
 using Dorrorel_Core.Interfaces.Communications;
 using Dorrorel_Core.Interfaces.Global;
@@ -7,7 +6,7 @@ using Xunit;
 
 namespace BriveRa.Tests
 {
-    public class HostnameTests
+    public class AddressTests
     {
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
 
@@ -16,13 +15,7 @@ namespace BriveRa.Tests
         {
             var driver = new PanasonicAwSeriesDriver(new DorrorelRemoteDeviceConfiguration.NetworkConfiguration { Hostname = "localhost" });
 
-            var deadline = DateTime.UtcNow + Timeout;
-            while (driver.IpAddress != "127.0.0.1" && DateTime.UtcNow < deadline)
-            {
-                await Task.Delay(20);
-            }
-
-            Assert.Equal("127.0.0.1", driver.IpAddress);
+            await StandInSession.Until(() => driver.IpAddress == "127.0.0.1");
         }
 
         [Fact]
@@ -38,6 +31,20 @@ namespace BriveRa.Tests
             await failed.Task.WaitAsync(Timeout);
 
             Assert.Equal("255.255.255.255", driver.IpAddress);
+        }
+
+        [Fact]
+        public async Task AddressSetLaterKeepsIpv4OverIpv6()
+        {
+            using var session = new StandInSession();
+            var driver = new PanasonicAwSeriesDriver { Port = (ushort)session.Port };
+
+            driver.IpAddress = "127.0.0.1";
+            driver.IpAddress = "::1";
+            driver.PowerOn();
+
+            await session.ReceivedCommands("#O1");
+            Assert.Equal("127.0.0.1", driver.IpAddress);
         }
     }
 }

@@ -62,15 +62,16 @@ namespace AwCamera
                     return;
                 }
 
+                var path = context.Request.Url.AbsolutePath;
                 var command = context.Request.QueryString["cmd"] ?? "";
-                var reply = context.Request.Url.AbsolutePath switch
+                var reply = path switch
                 {
                     "/cgi-bin/aw_ptz" => Ptz(command),
                     "/cgi-bin/aw_cam" => Cam(command),
                     "/live/camdata.html" => CameraData(),
                     _ => null,
                 };
-                if (context.Request.Url.AbsolutePath.StartsWith("/cgi-bin/")) Commands.Enqueue(command);
+                if (path.StartsWith("/cgi-bin/")) Commands.Enqueue(command);
                 Console.WriteLine($"{context.Request.Url.PathAndQuery} -> {reply?.Replace('\n', ' ') ?? "400"}");
 
                 context.Response.StatusCode = reply == null ? 400 : 200;

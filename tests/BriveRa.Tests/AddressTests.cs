@@ -1,4 +1,3 @@
-using System;
 using System.Threading.Tasks;
 using Dorrorel_Core.Interfaces.Communications;
 using Dorrorel_Core.Interfaces.Global;
@@ -8,8 +7,6 @@ namespace BriveRa.Tests
 {
     public class AddressTests
     {
-        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
-
         [Fact]
         public async Task HostnameResolvesInTheBackground()
         {
@@ -21,14 +18,11 @@ namespace BriveRa.Tests
         [Fact]
         public async Task UnresolvableHostnameReportsNameLookupFailure()
         {
-            var failed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var failed = false;
             var driver = new PanasonicAwSeriesDriver(new DorrorelRemoteDeviceConfiguration.NetworkConfiguration { Hostname = "no-such-camera.invalid" });
-            driver.StatusChanged += (_, args) =>
-            {
-                if (args.Status == StatusCodes.NameLookupFailure) failed.TrySetResult(true);
-            };
+            driver.StatusChanged += (_, args) => failed |= args.Status == StatusCodes.NameLookupFailure;
 
-            await failed.Task.WaitAsync(Timeout);
+            await StandInSession.Until(() => failed);
 
             Assert.Equal("255.255.255.255", driver.IpAddress);
         }

@@ -157,7 +157,7 @@ namespace BriveRa
 
             // Resolution runs in the background, so the constructor returns before the address is
             // known. Commands sent in the meantime return "Err" because the address is still None.
-            if (string.IsNullOrEmpty(config.IpAddress))
+            if (ip == null)
             {
                 Task.Run(async () =>
                 {

@@ -636,7 +636,7 @@ namespace BriveRa
 (?:\s|\S)*?
 (?:OSL\:B7\:(?'AutoTrackingAngleState'\d))
 (?:\s|\S)*?
-(?:OSL:BB:(?'AutTrackingStatus'\d))
+(?:OSL:BB:(?'AutoTrackingStatus'\d))
 (?:\s|\S)*?
 (?:OSL\:BD\:(?'AutoTrackingAutoStart'\d))
 (?:\s|\S)*?", regexOptions);
@@ -797,7 +797,7 @@ namespace BriveRa
         {
             try
             {
-                var resStatus = match.Groups["AutTrackingStatus"].Value;
+                var resStatus = match.Groups["AutoTrackingStatus"].Value;
                 ParseAutoTrackingStatusString(resStatus);
             }
             catch
@@ -829,14 +829,14 @@ namespace BriveRa
         {
             try
             {
-                var autoTrackingAngleController = match.Groups["AutoTrackingAngleState"].Value;
+                var resAutoTrackingAngleState = match.Groups["AutoTrackingAngleState"].Value;
 
                 ClassLogger.Verbose("[{Device}]: Parsing Auto Tracking Angle State: [{AutoTrackingAngleState}]", this,
-                    autoTrackingAngleController);
+                    resAutoTrackingAngleState);
 
                 // The same 0..2 guard applies here, because SetAutoTrackingAngle maps Off,
                 // FullBody and UpperBody to 0, 1 and 2.
-                if (int.TryParse(autoTrackingAngleController, out var autoTrackingAngleStateResponse) &&
+                if (int.TryParse(resAutoTrackingAngleState, out var autoTrackingAngleStateResponse) &&
                     autoTrackingAngleStateResponse is >= 0 and <= 2)
                 {
                     AutoTrackingAngleState = (AutoTrackingAngleState)autoTrackingAngleStateResponse;

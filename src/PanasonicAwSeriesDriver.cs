@@ -458,7 +458,7 @@ namespace BriveRa
 
             Task.Run(async () =>
             {
-                var res = await SendCommand(GetFullCameraCommand($"OSL:B6:1"));
+                var res = await SendCommand(GetFullCameraCommand("OSL:B6:1"));
 
                 // The camera echoes a successful setting back as the reply. Local state is only
                 // updated when the echo matches exactly.
@@ -585,7 +585,7 @@ namespace BriveRa
                 _ => throw new ArgumentOutOfRangeException(nameof(angleState), $"Not expected auto tracking angle state value: {angleState}")
             };
 
-            var msg = ($"OSL:B7:{stateValue}");
+            var msg = $"OSL:B7:{stateValue}";
             Task.Run(async () =>
             {
                 var res = await SendCommand(GetFullCameraCommand(msg));
@@ -724,8 +724,7 @@ namespace BriveRa
 
         private void ParseFocusValueResponse(Match match)
         {
-            var focusValue = match.Groups["Focus"].Value;
-            ParseFocusValue(focusValue);
+            ParseFocusValue(match.Groups["Focus"].Value);
         }
 
         private void ParseFocusValue(string hexValue)
@@ -797,8 +796,7 @@ namespace BriveRa
         {
             try
             {
-                var resStatus = match.Groups["AutoTrackingStatus"].Value;
-                ParseAutoTrackingStatusString(resStatus);
+                ParseAutoTrackingStatusString(match.Groups["AutoTrackingStatus"].Value);
             }
             catch
             {

@@ -74,7 +74,7 @@ namespace BriveRa
         private const string CAM_TOKEN = "aw_cam";
         private const string PTZ_TOKEN = "aw_ptz";
 
-        // Initialize false as requested
+        // Initialize false
         private bool _isPoweredOn;
 
         // Last called Preset
